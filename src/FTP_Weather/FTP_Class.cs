@@ -58,8 +58,7 @@ namespace FTP_Weather
            
             try
             {
-                // Takes the text after the last backslash, so only Windows-style paths give a bare
-                // file name.
+                // Takes the text after the last '\' or '/', so the server gets the bare file name.
                 Full_FTP_server_URL = Full_FTP_server_URL + get_file_name_from_parth(file_local_path);  
                                
                  FtpWebRequest request = (FtpWebRequest)WebRequest.Create(Full_FTP_server_URL);
@@ -101,7 +100,7 @@ namespace FTP_Weather
 
         String get_file_name_from_parth(String input_path)
         {
-             String[] temp1 = input_path.Split('\\');
+             String[] temp1 = input_path.Split('\\', '/');
              String out1 = temp1[temp1.Length -1];
 
              return out1;

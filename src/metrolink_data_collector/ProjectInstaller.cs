@@ -13,10 +13,6 @@ namespace metrolink_data_collector {
 		/// needed at install time.
 		/// </summary>
 		private System.ServiceProcess.ServiceProcessInstaller MeteoLink_serviceProcessInstaller;
-		/// <summary>
-		/// Only the process installer is added to Installers in InitializeComponent, so this
-		/// service installer's name and start type are not registered by this installer.
-		/// </summary>
 		public System.ServiceProcess.ServiceInstaller MeteoLink_serviceInstaller;
 		/// <summary>
 		/// Required designer variable.
@@ -62,7 +58,8 @@ namespace metrolink_data_collector {
 			// ProjectInstaller
 			// 
 			this.Installers.AddRange(new System.Configuration.Install.Installer[] {
-																					this.MeteoLink_serviceProcessInstaller});
+																					this.MeteoLink_serviceProcessInstaller,
+																					this.MeteoLink_serviceInstaller});
 
 		}
 		#endregion

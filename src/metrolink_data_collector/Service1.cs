@@ -192,15 +192,15 @@ namespace metrolink_data_collector {
                                                 debug_out("FTP-upload done");
                                                 debug_out(ins_FTP_Class.ftp_error_file );
                                                 ins_FTP_Class.ftp_error_file = "";
-                                                ftp_upload_flgue = false;
+                                                ftp_upload_flgue = ins_FTP_Class.ftp_error;
                                             }
                                         }
                                         catch 
                                         {
                                             // A failed upload keeps the flag set, so it is retried
                                             // after the next successful poll. FTP_file_upload2
-                                            // catches its own errors, though, so this branch only
-                                            // runs if something else throws.
+                                            // reports its own errors in ftp_error, which sets the
+                                            // flag above; this branch runs if something else throws.
                                             ftp_upload_flgue = true;
                                         }
                                     }
