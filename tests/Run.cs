@@ -51,6 +51,7 @@ namespace metrolink_data_collector.Tests
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
+            byte[] body = Encoding.ASCII.GetBytes(Page);
             new Thread(() =>
             {
                 try
@@ -58,7 +59,6 @@ namespace metrolink_data_collector.Tests
                     while (true)
                     {
                         var context = listener.GetContext();
-                        byte[] body = Encoding.ASCII.GetBytes(Page);
                         context.Response.OutputStream.Write(body, 0, body.Length);
                         context.Response.Close();
                     }
