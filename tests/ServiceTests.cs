@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.ServiceProcess;
+using System.Threading;
 using FTP_Weather;
 using Xunit;
 
@@ -47,6 +48,33 @@ namespace metrolink_data_collector.Tests
             Assert.Equal(100, Service1.data_log_max_number_of_sentence_per_file);
             Assert.Equal(1, Service1.data_tag_pos_len);
             Assert.False(Service1.ftp_upload_enable);
+        }
+
+        class Stoppable : Service1
+        {
+            public void Stop_loop() { OnStop(); }
+        }
+
+        /// <summary>The config names a station that is not served, so each poll fails.</summary>
+        [Fact]
+        public void OnStart_returns_with_the_loop_polling_and_OnStop_ends_the_loop()
+        {
+            string config = System.AppDomain.CurrentDomain.BaseDirectory + "config.txt";
+            File.WriteAllText(config, Run.Config(Run.FreePort(), 3, "", 0));
+            var service = new Stoppable();
+            var start = new Thread(service.ondegug) { IsBackground = true };
+            Service1.restart_count = 0;
+            start.Start();
+            bool returned = start.Join(5000);
+            bool polled = Run.WaitFor(() => Service1.restart_count > 0, 5);
+            service.Stop_loop();
+            int count = Service1.restart_count;
+            Thread.Sleep(2500);
+            File.Delete(config);
+
+            Assert.True(returned);
+            Assert.True(polled);
+            Assert.Equal(count, Service1.restart_count);
         }
 
         [Fact]

@@ -28,15 +28,17 @@ namespace FTP_Weather
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(Full_FTP_server_URL);
                 request.Method = WebRequestMethods.Ftp.UploadFile;
                 request.Credentials = new NetworkCredential(un ,pw );
-                StreamReader sourceStream = new StreamReader(file_local_path);
-                byte[] fileContents = Encoding.UTF8.GetBytes(sourceStream.ReadToEnd());
-                sourceStream.Close();
+                byte[] fileContents;
+                using (StreamReader sourceStream = new StreamReader(file_local_path))
+                {
+                    fileContents = Encoding.UTF8.GetBytes(sourceStream.ReadToEnd());
+                }
                 request.ContentLength = fileContents.Length;
-                Stream requestStream = request.GetRequestStream();
-                requestStream.Write(fileContents, 0, fileContents.Length);
-                requestStream.Close();
-                FtpWebResponse response = (FtpWebResponse)request.GetResponse();
-                response.Close();
+                using (Stream requestStream = request.GetRequestStream())
+                {
+                    requestStream.Write(fileContents, 0, fileContents.Length);
+                }
+                using (FtpWebResponse response = (FtpWebResponse)request.GetResponse()) { }
                 ftp_error = false;
             }
             catch (Exception ex)
@@ -71,14 +73,16 @@ namespace FTP_Weather
                 using (FileStream fs = File.OpenRead(file_local_path))
                 {
                     byte[] buffer = new byte[fs.Length];
-                    // One Read call is assumed to fill the whole buffer. No response is read here,
-                    // so success means only that the data was written.
+                    // One Read call is assumed to fill the whole buffer. The server's response
+                    // is read, so an error it reports after the data counts as a failure.
                     fs.Read(buffer, 0, buffer.Length);
                     fs.Close();
-                    Stream requestStream = request.GetRequestStream();
-                    requestStream.Write(buffer, 0, buffer.Length);
-                    requestStream.Close();
+                    using (Stream requestStream = request.GetRequestStream())
+                    {
+                        requestStream.Write(buffer, 0, buffer.Length);
+                    }
                 }
+                using (FtpWebResponse response = (FtpWebResponse)request.GetResponse()) { }
                 ftp_error = false;
 
             }

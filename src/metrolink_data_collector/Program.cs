@@ -12,8 +12,8 @@ namespace metrolink_data_collector
         {
 			Service1 metoer_link_data_collecter = new Service1()  ;
 			metoer_link_data_collecter.ondegug();
-			// Blocks the main thread forever. ondegug only returns if the loop stops, so the
-			// process is then kept alive.
+			// Blocks the main thread forever. ondegug returns once the loop runs on its own
+			// thread, so the process is kept alive here.
 			System.Threading.Thread.Sleep(-1); 
         }
     }

@@ -19,6 +19,8 @@ namespace metrolink_data_collector {
     {
         public static int restart_count = 0;
         bool exp_error = false;
+        volatile bool main_loop_run = false;
+        Thread main_loop_thread = null;
         bool http_exp_error = false;
         String http_responce = "";
         String temp1 = "";
@@ -82,8 +84,8 @@ namespace metrolink_data_collector {
 		}
 
         /// <summary>
-        /// This never returns while config loading succeeds: the polling loop below runs on the
-        /// calling thread until the process exits.
+        /// Returns once the polling loop below runs on its own thread, so the Service Control
+        /// Manager sees the start finish. OnStop ends the loop.
         /// </summary>
         protected override void OnStart(string[] args)
         {
@@ -102,13 +104,13 @@ namespace metrolink_data_collector {
             {
                 
             }
-            // exp_error is never set to true in the code shown, so the loop always starts, even if
-            // the config file is missing.
+            // exp_error is set when the config file can't be read; the loop then doesn't start.
             if (exp_error == false)
             {
             //********** starting main loop  *******************************
-           
-                while(true)   // main loop
+                main_loop_run = true;
+                main_loop_thread = new Thread(() => {
+                while(main_loop_run)   // main loop
                 {
                     // The wait comes before the first request, so the first poll happens one full
                     // period after start.
@@ -166,7 +168,7 @@ namespace metrolink_data_collector {
                                         data_log_max_number_of_sentence_per_file_count = 0;
                                        ////////////////
                                         ftp_upload_file_name = current_local_log_file;
-                                        ftp_upload_flgue = true;
+                                        ftp_upload_flgue = (ftp_upload_file_name != "");
                                        ////////////// 
                                         genarate_new_file_log_file(data_sentance);
                                     }
@@ -224,14 +226,17 @@ namespace metrolink_data_collector {
                         }
                     }
                  }
+                });
+                main_loop_thread.Start();
             }
          }
         public string read_date_time_stamp()
         {
             string temp1;
             // Month, day, minute and second have no zero padding, so 09:05:03 is written as
-            // 09:5:3. Only the hour uses "HH".
-            temp1 =DateTime.Now.Year.ToString() + "/" + DateTime.Now.Month.ToString() + "/" + DateTime.Now.Day.ToString() + " " + DateTime.Now.ToString("HH") + ":" + DateTime.Now.Minute.ToString() + ":" + DateTime.Now.Second.ToString();
+            // 09:5:3. Only the hour uses "HH". The clock is read once, so all parts are one instant.
+            DateTime now = DateTime.Now;
+            temp1 =now.Year.ToString() + "/" + now.Month.ToString() + "/" + now.Day.ToString() + " " + now.ToString("HH") + ":" + now.Minute.ToString() + ":" + now.Second.ToString();
             return temp1;
         }
         /// <summary>
@@ -374,6 +379,8 @@ namespace metrolink_data_collector {
             return out1;
        }
 		protected override void OnStop(){
+			main_loop_run = false;
+			if (main_loop_thread != null) { main_loop_thread.Join(); }
 			}
          public void debug_out(string output_str)
         {
@@ -394,7 +401,7 @@ namespace metrolink_data_collector {
                 meteo_link_url = "http://" + meteo_link_url + "/script.php?q=refresh";
                 debug_out(meteo_link_url);
             }
-            catch {};
+            catch { exp_error = true; };
 
             try
             {
@@ -529,9 +536,9 @@ namespace metrolink_data_collector {
                 // The sequence number makes names unique when two files are created in the same
                 // second. It restarts at 0 with each process.
                 _thread_data_local_log_sequantial_file_name = _thread_data_local_log_sequantial_file_name + 1;
-                // Date parts have no padding, so different times can give the same digits. The
-                // "_n" suffix tells such files apart within one run.
-                Save_local_log_data_temp1 = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() + DateTime.Now.Day.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + DateTime.Now.Second.ToString() + "_" + _thread_data_local_log_sequantial_file_name.ToString();
+                // Date parts are zero padded, so different times never give the same digits. The
+                // "_n" suffix tells files of the same second apart within one run.
+                Save_local_log_data_temp1 = DateTime.Now.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture) + "_" + _thread_data_local_log_sequantial_file_name.ToString();
                 // The log path is joined directly onto the name, so Data_file_location must end
                 // with a path separator.
                 Save_local_log_data_temp1 = loacl_data_log_path + Save_local_log_data_temp1 + ".txt";
