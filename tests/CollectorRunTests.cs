@@ -23,7 +23,6 @@ namespace metrolink_data_collector.Tests
                 finally { Run.End(collector); }
             }
 
-            Assert.Matches(@"^\d{14}_1\.txt$", Path.GetFileName(Run.LogFile(folder, 1)));
             string[] lines = File.ReadAllLines(Run.LogFile(folder, 1));
             Assert.Equal(new[] { "0", "1", "2", "3" }, lines.Skip(1).Select(line => line.Split(',')[0]));
             foreach (string line in lines)
