@@ -232,12 +232,10 @@ namespace metrolink_data_collector {
          }
         public string read_date_time_stamp()
         {
-            string temp1;
             // Month, day, minute and second have no zero padding, so 09:05:03 is written as
             // 09:5:3. Only the hour uses "HH". The clock is read once, so all parts are one instant.
             DateTime now = DateTime.Now;
-            temp1 =now.Year.ToString() + "/" + now.Month.ToString() + "/" + now.Day.ToString() + " " + now.ToString("HH") + ":" + now.Minute.ToString() + ":" + now.Second.ToString();
-            return temp1;
+            return now.Year.ToString() + "/" + now.Month.ToString() + "/" + now.Day.ToString() + " " + now.ToString("HH") + ":" + now.Minute.ToString() + ":" + now.Second.ToString();
         }
         /// <summary>
         /// Collects the text between "nmea_out" and "/nmea_out". The Substring(i, 9) call throws on
@@ -245,7 +243,6 @@ namespace metrolink_data_collector {
         /// </summary>
         private string extract_nmea_out_ascii(string input)
         {
-            int l1 = input.Length;
             string out1 = "";
               bool nmea_out_data_collect_flag = false;
 
@@ -273,7 +270,6 @@ namespace metrolink_data_collector {
         /// </summary>
         private string extract_nmea_out_ascii2(string input, string tag_name)
         {
-            int l1 = input.Length;
             string out1 = "";
             bool nmea_out_data_collect_flag = false;
             bool dollar_one_data_found_flag = false;
@@ -341,7 +337,7 @@ namespace metrolink_data_collector {
         /// </summary>
         void waitt_delay_with_thread_release(int delay_in)
         {
-            delay_in = (int)(delay_in / 10);
+            delay_in = delay_in / 10;
             for (int i = 0; i < delay_in; i++)
             {
                 System.Threading.Thread.Sleep(10);
@@ -357,7 +353,6 @@ namespace metrolink_data_collector {
 
                 HttpWebRequest request = WebRequest.Create(request_url.Trim()) as HttpWebRequest;
                 HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-                WebHeaderCollection header = response.Headers;
                 var encoding = ASCIIEncoding.ASCII;
                 using (var reader = new System.IO.StreamReader(response.GetResponseStream(), encoding))
                 {
@@ -488,7 +483,7 @@ namespace metrolink_data_collector {
             System.IO.StreamReader sr = new System.IO.StreamReader(file_name);
             String line = "";
 
-            String[] temp1 = new String[8];
+            String[] temp1;
             while ((line = sr.ReadLine()) != null)
             {
                 temp1 = line.Split('=');
@@ -560,7 +555,6 @@ namespace metrolink_data_collector {
                         int arraycount = 0;
                         System.IO.StreamReader sr = new System.IO.StreamReader(loacl_data_log_path); // read count from file
                         String line = "";
-                        String[] temp1 = new String[8];
                         while ((line = sr.ReadLine()) != null)
                         {
                             logfilelinearray[arraycount] = line;
