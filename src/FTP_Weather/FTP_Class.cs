@@ -45,7 +45,7 @@ namespace FTP_Weather
             {
                 ftp_done = true;
                 ftp_error = true;
-                ftp_error_file = ex.Message.ToString();
+                ftp_error_file = ex.Message;
             }
 
             
@@ -91,7 +91,7 @@ namespace FTP_Weather
                 // ftp_done is set only on failure. ftp_error_file is left unchanged on success.
                 ftp_done = true;
                 ftp_error = true;
-                ftp_error_file = ex.Message.ToString();
+                ftp_error_file = ex.Message;
             }
 
             

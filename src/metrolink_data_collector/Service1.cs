@@ -365,7 +365,7 @@ namespace metrolink_data_collector {
             }
             catch (Exception ex)
                 {
-                debug_out(ex.Message.ToString());
+                debug_out(ex.Message);
                 // This flag is how the result reaches the caller, because on failure the method
                 // still returns an empty string.
                 http_exp_error = true; 
@@ -429,7 +429,7 @@ namespace metrolink_data_collector {
                 }
                 catch (Exception err)
                 {
-                    debug_out("Error .." + i.ToString() + "  " + err.Message.ToString());
+                    debug_out("Error .." + i.ToString() + "  " + err.Message);
                 }
                 
             }
@@ -517,7 +517,7 @@ namespace metrolink_data_collector {
             }
             catch (Exception e)
             {
-                debug_out(e.Message.ToString());
+                debug_out(e.Message);
 
             }
 
@@ -581,7 +581,7 @@ namespace metrolink_data_collector {
             catch (Exception e)
             {
                 debug_out("error in creating new local file log");
-                debug_out(e.Message.ToString());
+                debug_out(e.Message);
                
 
             }
